@@ -11,6 +11,7 @@ using System.Reflection;
 using System.Xml;
 using Altova.AltovaXML;
 using System.Diagnostics;
+using Process = System.Diagnostics.Process;
 using System.Xml.Linq;
 using System.Linq;
 using System.Collections.Generic;
