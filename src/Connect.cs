@@ -79,9 +79,10 @@ namespace CodeGenUtils
                         Command command = commands.AddNamedCommand2(addIn, cmdName, cmdText, cmdStatusText, true, icon, ref contextGUIDS, (int)vsCommandStatus.vsCommandStatusSupported + (int)vsCommandStatus.vsCommandStatusEnabled, (int)vsCommandStyle.vsCommandStylePictAndText, vsCommandControlType.vsCommandControlTypeButton);
                         // Every control is inserted at position 1, so each new entry pushes the
                         // earlier ones down. The final menu order is the reverse of the calls
-                        // below, with Inject Text on top and Apply XSLT Transform at the bottom.
+                        // below, with Inject Text on top and Open Containing Folder at the bottom.
                         if (cguPopup != null) command.AddControl(cguPopup.CommandBar, 1);
                     };
+                    AddMenuItem("OpenContainingFolder", "Open Containing Folder", "Opens the folder containing selected files.", 23);
                     AddMenuItem("ApplyXsltTransform", "Apply XSLT Transform", "Apply an XSLT transformation to selected file.", 173);
                     AddMenuItem("ApplyXQueryTransform", "Apply XQuery Transform", "Apply an XQuery transformation to selected file.", 173);
                     AddMenuItem("RemoveCodeBehind", "Remove All Code-Behind Files", "Removes all code-behind files of selected project items.", 232);

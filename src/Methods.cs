@@ -480,7 +480,7 @@ namespace CodeGenUtils
                         if (endPos == -1)
                             throw new ApplicationException(string.Format("End marker '{0}' not found in '{1}'.", end, destination));
                         if (endPos <= startPos)
-                            throw new ApplicationException(string.Format("End marker must appear before start marker in '{0}'.", destination));
+                            throw new ApplicationException(string.Format("End marker must appear after start marker in '{0}'.", destination));
 
                         StringBuilder result = new StringBuilder();
 
