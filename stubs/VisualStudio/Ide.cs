@@ -30,10 +30,7 @@ namespace VisualStudio
 
         public Ide DTE => this;
 
-        public object get_CommandBars()
-        {
-            return Proxy.Of<CommandBars>(Bars);
-        }
+        public object CommandBars => Proxy.Of<CommandBars>(Bars);
 
         public List<object> SelectedItems => Selection.Select(Proxy.Of<SelectedItem>).ToList<object>();
 
@@ -46,9 +43,10 @@ namespace VisualStudio
                 throw new ArgumentException(string.Format("Command \"{0}\" is not available.", commandName));
         }
 
+        // There is no code editor: the file's window only becomes the active document.
         public Editor OpenFile(string viewKind, string fileName)
         {
-            return ActiveDocument = new Editor(this, fileName);
+            return ActiveDocument = new Editor(this);
         }
     }
 
@@ -56,13 +54,10 @@ namespace VisualStudio
     {
         private readonly Ide ide;
 
-        internal Editor(Ide ide, string fileName)
+        internal Editor(Ide ide)
         {
             this.ide = ide;
-            FullName = fileName;
         }
-
-        public string FullName { get; }
 
         public bool Visible { get; set; }
 

@@ -171,6 +171,6 @@ namespace VisualStudio
 
         public string Name { get; }
 
-        public object Value { get; set; }
+        public object Value { get; }
     }
 }
