@@ -36,8 +36,6 @@ namespace VisualStudio
             var plugin = new Plugin
             {
                 ProgID = value("FullClassName"),
-                Name = value("FriendlyName"),
-                Description = value("Description"),
                 Object = assembly.CreateInstance(value("FullClassName")),
             };
             plugins.Add(plugin);
@@ -59,7 +57,11 @@ namespace VisualStudio
         /// </summary>
         public vsCommandStatus? Status(string commandName)
         {
-            var command = Find(commandName);
+            return Status(Find(commandName));
+        }
+
+        private static vsCommandStatus? Status(NamedCommand command)
+        {
             if (command == null)
                 return null;
             var status = vsCommandStatus.vsCommandStatusUnsupported;
@@ -75,10 +77,10 @@ namespace VisualStudio
         public vsCommandStatus? Run(string commandName, params string[] files)
         {
             ide.Selection = files.Select(f => Project.Find(f) ?? throw new ArgumentException(string.Format("'{0}' is not an item of the project.", f))).ToList();
-            var status = Status(commandName);
+            var command = Find(commandName);
+            var status = Status(command);
             if (status.HasValue && status.Value.HasFlag(vsCommandStatus.vsCommandStatusEnabled))
             {
-                var command = Find(commandName);
                 object variantIn = null, variantOut = null;
                 bool handled = false;
                 ((IDTCommandTarget)command.Owner.Object).Exec(command.Name, vsCommandExecOption.vsCommandExecOptionDoDefault, ref variantIn, ref variantOut, ref handled);

@@ -73,10 +73,6 @@ namespace VisualStudio
     {
         public string ProgID { get; set; }
 
-        public string Name { get; set; }
-
-        public string Description { get; set; }
-
         public object Object { get; set; }
     }
 
@@ -114,7 +110,7 @@ namespace VisualStudio
         // Adds a button for this command at that position (1 is the top) of the bar.
         public object AddControl(object owner, int position)
         {
-            var button = new Menu(ButtonText) { Command = this };
+            var button = new Menu(ButtonText);
             ((Menu)Proxy.Target(owner)).Controls.Place(position, button);
             return Proxy.Of<CommandBarControl>(button);
         }
@@ -131,8 +127,6 @@ namespace VisualStudio
         public string Caption { get; set; }
 
         public string TooltipText { get; set; }
-
-        public NamedCommand Command { get; set; }
 
         public Menus Controls { get; } = new Menus();
 
