@@ -259,7 +259,7 @@ namespace CodeGenUtils
                     //so the selected item will be always the parent file and child files can be found below...
                     if (si.ProjectItem.ProjectItems.Count > 0)
                     {
-                        foreach (ProjectItem pi in si.ProjectItem.ProjectItems)
+                        foreach (ProjectItem pi in si.ProjectItem.ProjectItems.Cast<ProjectItem>().ToList())
                         {
                             // The path is read before Remove, because the item cannot be queried
                             // once it has been removed.

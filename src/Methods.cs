@@ -545,7 +545,7 @@ namespace CodeGenUtils
                 {
                     if (item.ProjectItem.ProjectItems.Count > 0) // kids
                     {
-                        foreach (ProjectItem child in item.ProjectItem.ProjectItems)
+                        foreach (ProjectItem child in item.ProjectItem.ProjectItems.Cast<ProjectItem>().ToList())
                         {
                             // The path is read before Remove because the file is deleted after the
                             // item leaves the project.

@@ -148,10 +148,12 @@ namespace VisualStudio
 
         public int Count => parent.Children.Count;
 
-        // Enumerates a copy, so that a caller may remove items while it walks them.
+        // Walks the live list by index, as Visual Studio does, so that removing an item while
+        // walking them skips the one after it.
         public IEnumerator<ProjectItem> GetEnumerator()
         {
-            return parent.Children.Select(Proxy.Of<ProjectItem>).ToList().GetEnumerator();
+            for (int i = 0; i < parent.Children.Count; i++)
+                yield return Proxy.Of<ProjectItem>(parent.Children[i]);
         }
 
         public Item AddFromFile(string fileName)

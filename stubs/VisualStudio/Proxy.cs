@@ -60,9 +60,10 @@ namespace VisualStudio
 
         public string TypeName { get; set; }
 
+        // Like a COM object, it answers for any interop interface, and for none of .NET's generic ones.
         public bool CanCastTo(Type type, object proxy)
         {
-            return type.IsInterface;
+            return type.IsInterface && !type.IsGenericType;
         }
     }
 }
