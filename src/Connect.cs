@@ -328,15 +328,15 @@ namespace CodeGenUtils
                         string[] dst = File.ReadAllLines(dstPath);
                         if (dst.Length == 0) throw new ApplicationException(string.Format("Target file '{0}' is empty.", dstPath));
 
-                        string start = item.Attribute("start").Value;
-                        string end = item.Attribute("end").Value;
+                        string start = item.Attribute("start").Value.Trim();
+                        string end = item.Attribute("end").Value.Trim();
 
-                        // Validation uses Array.IndexOf, so a marker must match a whole line
-                        // exactly to be found here.
-                        int startAt = Array.IndexOf(dst, start);
+                        // A marker must match a whole line, indentation aside, as the loop below
+                        // matches it.
+                        int startAt = Array.FindIndex(dst, line => line.Trim() == start);
                         if (startAt == -1) throw new ApplicationException(string.Format("Start marker '{0}' not found in '{1}'.", start, dstPath));
 
-                        int endAt = Array.IndexOf(dst, end);
+                        int endAt = Array.FindIndex(dst, line => line.Trim() == end);
                         if (endAt == -1) throw new ApplicationException(string.Format("End marker '{0}' not found in '{1}'.", end, dstPath));
 
                         if (endAt <= startAt) throw new ApplicationException(string.Format("End marker must appear before start marker in '{0}'.", dstPath));

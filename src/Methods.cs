@@ -468,15 +468,15 @@ namespace CodeGenUtils
                         if (output.Length == 0)
                             throw new ApplicationException(string.Format("Target file '{0}' is empty.", destination));
 
-                        string start = injector.Attribute("start").Value;
-                        string end = injector.Attribute("end").Value;
+                        string start = injector.Attribute("start").Value.Trim();
+                        string end = injector.Attribute("end").Value.Trim();
 
-                        // Both markers must exist as whole lines in the destination, and start
-                        // must come before end.
-                        int startPos = Array.IndexOf(output, start);
+                        // Both markers must exist as whole lines in the destination, indentation
+                        // aside, and start must come before end.
+                        int startPos = Array.FindIndex(output, line => line.Trim() == start);
                         if (startPos == -1)
                             throw new ApplicationException(string.Format("Start marker '{0}' not found in '{1}'.", start, destination));
-                        int endPos = Array.IndexOf(output, end);
+                        int endPos = Array.FindIndex(output, line => line.Trim() == end);
                         if (endPos == -1)
                             throw new ApplicationException(string.Format("End marker '{0}' not found in '{1}'.", end, destination));
                         if (endPos <= startPos)

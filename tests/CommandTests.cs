@@ -74,18 +74,21 @@ concat('namespace ', $namespace, ' { class ', $basename, /orders/order/@id, ' { 
             }
         }
 
-        [Fact]
-        public void InjectReplacesTheBlockBetweenTheMarkers()
+        [Theory]
+        [InlineData("", "")]
+        [InlineData("    ", "")]
+        [InlineData("    ", "    ")]
+        public void InjectReplacesTheBlockBetweenTheMarkers(string indent, string markerIndent)
         {
             using (var project = new TestProject("Inject.xml"))
             {
-                project["Inject.xml"] = @"<injects><inject src=""new.txt"" dst=""Target.cs"" start=""//start"" end=""//end""/></injects>";
+                project["Inject.xml"] = string.Format(@"<injects><inject src=""new.txt"" dst=""Target.cs"" start=""{0}//start"" end=""{0}//end""/></injects>", markerIndent);
                 project["new.txt"] = "x\ny\n";
-                project["Target.cs"] = "a\n//start\nold\n//end\nb\n";
+                project["Target.cs"] = string.Format("a\n{0}//start\nold\n{0}//end\nb\n", indent);
                 project.Run("Inject", "Inject.xml");
-                Assert.Equal("a\n//start\nx\ny\n//end\nb\n", project["Target.cs"]);
+                Assert.Equal(string.Format("a\n{0}//start\nx\ny\n{0}//end\nb\n", indent), project["Target.cs"]);
                 project.Run("Inject", "Inject.xml");
-                Assert.Equal("a\n//start\nx\ny\n//end\nb\n", project["Target.cs"]);
+                Assert.Equal(string.Format("a\n{0}//start\nx\ny\n{0}//end\nb\n", indent), project["Target.cs"]);
                 Assert.Empty(project.Boxes);
             }
         }
