@@ -140,6 +140,7 @@ namespace CodeGenUtils
                 // TextChanged enables OK.
                 this.FileName = ofd.FileName;
             }
+            ofd.Dispose();
         }
 
         #region INotifyPropertyChanged Members
