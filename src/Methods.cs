@@ -644,13 +644,15 @@ namespace CodeGenUtils
                 MvpXslTransform xslt = new MvpXslTransform(true);
                 xslt.Load(transPath);
 
-                var reader = new StreamReader(srcPath);
-                // XInclude elements in the source are resolved before the transform sees it.
-                var inXml = new XIncludingReader(reader);
-                var sw = new StringWriter(result);
-                var input = new XmlInput(inXml);
-                var output = new XmlOutput(sw);
-                xslt.Transform(input, xslArguments, output);
+                using (var reader = new StreamReader(srcPath))
+                {
+                    // XInclude elements in the source are resolved before the transform sees it.
+                    var inXml = new XIncludingReader(reader);
+                    var sw = new StringWriter(result);
+                    var input = new XmlInput(inXml);
+                    var output = new XmlOutput(sw);
+                    xslt.Transform(input, xslArguments, output);
+                }
             }
             catch (XsltException x)
             {

@@ -38,8 +38,10 @@ namespace CodeGenUtils.Tests
                 project["more.xml"] = @"<order id=""2""/>";
                 project["Entity.xsl"] = Stylesheet;
                 project.Run("ApplyXsltTransform", "Orders.xml");
+                // The control file is edited and saved between the runs.
+                project["Orders.xml"] = project["Orders.xml"].Replace(@"id=""1""", @"id=""3""");
                 project.Run("ApplyXsltTransform", "Orders.xml");
-                Assert.Equal("class Order1 { }\nclass Order2 { }\n", project["Orders.Entity.cs"]);
+                Assert.Equal("class Order3 { }\nclass Order2 { }\n", project["Orders.Entity.cs"]);
                 Assert.Equal(new[] { "Orders.Entity.cs" }, project.Children("Orders.xml"));
                 Assert.Empty(project.Boxes);
             }
