@@ -128,7 +128,7 @@ namespace CodeGenUtils
                             DoXQueryTransform(app, item.ProjectItem, fileName, transFileName, targetFileName);
                         }
                     }
-                };
+                }
             }
             catch (Exception x)
             {
@@ -226,7 +226,7 @@ namespace CodeGenUtils
                             DoXsltTransform(app, item.ProjectItem, fileName, transFileName, targetFileName);
                         }
                     }
-                };
+                }
             }
             catch (Exception x)
             {
@@ -319,10 +319,8 @@ namespace CodeGenUtils
                                 return;
                             }
 
-                            var lines = File.ReadAllLines(fullFilePath);
-                            for (int i = 0; i < lines.Length; i++)
+                            foreach (var line in File.ReadAllLines(fullFilePath))
                             {
-                                var line = lines[i];
                                 outputBuilder.AppendLine(line);
                             }
                         };
@@ -337,7 +335,7 @@ namespace CodeGenUtils
                         else if (node.Attributes["mask"] != null)
                         {
                             foreach (var fileName in Directory.GetFiles(
-                                specFileName.Substring(0, specFileName.LastIndexOf('\\')), // work dir
+                                specPath,
                                 node.Attributes["mask"].Value))
                             {
                                 // Keeps a previous merge result that matches the mask out of the
@@ -398,7 +396,7 @@ namespace CodeGenUtils
         /// </summary>
         private static String GetNamespace(ProjectItem parentItem)
         {
-            Project p = (Project)parentItem.ContainingProject;
+            Project p = parentItem.ContainingProject;
             foreach (EnvDTE.Property item in p.Properties)
             {
                 if (item.Name == "DefaultNamespace")
@@ -529,7 +527,7 @@ namespace CodeGenUtils
                 }
                 catch (Exception x)
                 {
-                    MessageBox.Show((x.Message));
+                    MessageBox.Show(x.Message);
                 }
             }
         }
@@ -636,7 +634,6 @@ namespace CodeGenUtils
             // line, which the C# compiler then reports.
             try
             {
-                var executingAssembly = Assembly.GetExecutingAssembly().GetName();
                 // No parameters are passed to the stylesheet, unlike the variables in the XQuery
                 // path.
                 var xslArguments = new XsltArgumentList();
