@@ -52,7 +52,7 @@ namespace CodeGenUtils
 
                 try
                 {
-                    Microsoft.VisualStudio.CommandBars.CommandBars cmdBars = app.CommandBars as Microsoft.VisualStudio.CommandBars.CommandBars;
+                    CommandBars cmdBars = app.CommandBars as CommandBars;
                     if (cmdBars == null)
                     {
                         // Without the command bar object model there is nowhere to attach the
@@ -363,7 +363,7 @@ namespace CodeGenUtils
                             }
                             else if (line.Trim() == end)
                             {
-                                sb.AppendLine(line); ;
+                                sb.AppendLine(line);
                                 // Lines after the end marker are copied again.
                                 generated = false;
                             }
@@ -384,7 +384,7 @@ namespace CodeGenUtils
                         {
                             // A read-only or locked target is reported, and processing continues
                             // with the next inject element.
-                            MessageBox.Show(string.Format("The file '{0}' could not be altered. If it is under source control, check it out before changing it.{1}{2}", dstPath, Environment.NewLine, ex.Message)); ;
+                            MessageBox.Show(string.Format("The file '{0}' could not be altered. If it is under source control, check it out before changing it.{1}{2}", dstPath, Environment.NewLine, ex.Message));
                         }
 
                     }
